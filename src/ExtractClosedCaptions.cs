@@ -123,7 +123,6 @@ namespace Toub.MediaCenter.Tools
                     
                     //
                     // Writing the last closed caption
-                    intClosedCaptionIndex++;
                     
                     string strLastCCStartTimecode = String.Concat(previousNtscClosedCaption.StartTimecode.Hours.ToString("00"), ":",
                             previousNtscClosedCaption.StartTimecode.Minutes.ToString("00"), ":",
