@@ -140,7 +140,7 @@ namespace Toub.MediaCenter.Dvrms.ClosedCaptions
 					}
 					else if (first == 0x11 && second >= 0x20)
 					{
-						// A mid-row code is a space.
+						// A mid-row code is a space; from 0x30 on, a special character.
 						Append(second < 0x30 ? ' ' : SpecialCharacters[second - 0x30]);
 					}
 					else if (first == 0x14)
