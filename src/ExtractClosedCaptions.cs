@@ -123,6 +123,11 @@ namespace Toub.MediaCenter.Tools
                     
                     //
                     // Writing the last closed caption
+                    // (a recording without captions gives an empty .srt)
+                    if (intClosedCaptionIndex == 0)
+                    {
+                        return;
+                    }
                     
                     string strLastCCStartTimecode = String.Concat(previousNtscClosedCaption.StartTimecode.Hours.ToString("00"), ":",
                             previousNtscClosedCaption.StartTimecode.Minutes.ToString("00"), ":",
@@ -136,13 +141,13 @@ namespace Toub.MediaCenter.Tools
 
                     string strLastClearTimecode = String.Concat(previousNtscClosedCaption.ClearTimecode.Hours.ToString("00"), ":",
                             previousNtscClosedCaption.ClearTimecode.Minutes.ToString("00"), ":",
-                            previousNtscClosedCaption.ClearTimecode.Seconds.ToString("00"), ",999",
+                            previousNtscClosedCaption.ClearTimecode.Seconds.ToString("00"), ",",
                             previousNtscClosedCaption.ClearTimecode.Milliseconds.ToString("000"));
 
                     winSRT.WriteLine("{0}", intClosedCaptionIndex);
-                    // After the loop both values come from the last caption, so its clear time is
-                    // compared with its own start.
-                    if (previousCCClearTimecode >= previousNtscClosedCaption.StartTimecode)
+                    // No caption follows the last one, so it ends at its clear time unless that lies
+                    // before its own start.
+                    if (previousCCClearTimecode < previousNtscClosedCaption.StartTimecode)
                     {
                         winSRT.WriteLine("{0: (###) } --> {1}", strLastCCStartTimecode, strLastCCDisplayTimecode);
                     }

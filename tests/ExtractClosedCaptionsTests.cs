@@ -38,11 +38,11 @@ namespace Toub.MediaCenter.Tools.Tests
 			string srt = Path.ChangeExtension(recording, ".srt");
 
 			Run(recording);
-			Assert.Equal(new[] { "1", "00:00:01,100 --> 00:00:01,200", "Hello", "", "2", "00:00:03,067 --> 00:00:03,200", "World", "" },
+			Assert.Equal(new[] { "1", "00:00:01,100 --> 00:00:01,200", "Hello", "", "2", "00:00:03,067 --> 00:00:05,000", "World", "" },
 				File.ReadAllLines(srt));
 
 			Run(recording, "1500");
-			Assert.Equal(new[] { "1", "00:00:02,600 --> 00:00:02,700", "Hello", "", "2", "00:00:04,567 --> 00:00:04,700", "World", "" },
+			Assert.Equal(new[] { "1", "00:00:02,600 --> 00:00:02,700", "Hello", "", "2", "00:00:04,567 --> 00:00:06,500", "World", "" },
 				File.ReadAllLines(srt));
 		}
 
