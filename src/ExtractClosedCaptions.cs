@@ -58,19 +58,18 @@ namespace Toub.MediaCenter.Tools
                 // Any existing .srt next to the recording is overwritten.
                 using (StreamWriter winSRT = new StreamWriter(strSrtFilePath, false, Encoding.UTF8))
                 {
-                    TimeSpan previousCCDisplayTimecode = TimeSpan.Parse("0");
-                    TimeSpan previousCCClearTimecode = TimeSpan.Parse("0");
+                    TimeSpan previousCCClearTimecode = TimeSpan.Zero;
                     // For example, a delay of 1500 gives 00:00:01.500, which is added to every
                     // timecode.
-                    TimeSpan intClosedCaptionTime = new TimeSpan(0, 0, 0, 0, intClosedCaptionTimeDelay);
+                    TimeSpan closedCaptionTimeDelay = new TimeSpan(0, 0, 0, 0, intClosedCaptionTimeDelay);
                     NtscClosedCaption previousNtscClosedCaption = new NtscClosedCaption();
 
                     foreach (NtscClosedCaption ntscClosedCaption in captions)
                     {
                         // This changes the caption objects in the collection itself, not copies.
-                        ntscClosedCaption.StartTimecode = ntscClosedCaption.StartTimecode + intClosedCaptionTime;
-                        ntscClosedCaption.DisplayTimecode = ntscClosedCaption.DisplayTimecode + intClosedCaptionTime;
-                        ntscClosedCaption.ClearTimecode = ntscClosedCaption.ClearTimecode + intClosedCaptionTime;
+                        ntscClosedCaption.StartTimecode = ntscClosedCaption.StartTimecode + closedCaptionTimeDelay;
+                        ntscClosedCaption.DisplayTimecode = ntscClosedCaption.DisplayTimecode + closedCaptionTimeDelay;
+                        ntscClosedCaption.ClearTimecode = ntscClosedCaption.ClearTimecode + closedCaptionTimeDelay;
 
                         // Output runs one caption behind. Each caption is written only when the
                         // next one arrives, so its end time can be checked against the next start.
